@@ -149,6 +149,7 @@ namespace SolmeLix
                 Logger.Info("Registration event sent.");
 
                 await ReceiveLoop();
+                MidiOutput.CloseAll();
             }
             catch (Exception ex)
             {
