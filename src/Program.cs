@@ -483,9 +483,9 @@ namespace SolmeLix
         {
             try
             {
-                if (!root.TryGetProperty("device", out var devEl) || devEl.ValueKind != JsonValueKind.Object) return;
+                if (!root.TryGetProperty("device", out var idEl)) return;
 
-                if (devEl.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String)
+                if (idEl.ValueKind == JsonValueKind.String)
                 {
                     var deviceId = idEl.GetString() ?? "";
                     if (!string.IsNullOrWhiteSpace(deviceId))
@@ -512,9 +512,9 @@ namespace SolmeLix
         {
             try
             {
-                if (!root.TryGetProperty("device", out var devEl) || devEl.ValueKind != JsonValueKind.Object) return;
+                if (!root.TryGetProperty("device", out var idEl)) return;
 
-                if (devEl.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String)
+                if (idEl.ValueKind == JsonValueKind.String)
                 {
                     var deviceId = idEl.GetString() ?? "";
                     if (!string.IsNullOrWhiteSpace(deviceId))
