@@ -37,12 +37,14 @@ namespace SolmeLix
         {
             try
             {
-                var raw = OutputDevice.GetAll()
-                                      .Select(d => d.Name)
+                var devices = OutputDevice.GetAll();
+                var raw = devices.Select(d => d.Name)
                                       .Where(n => !string.IsNullOrWhiteSpace(n))
                                       .Distinct(StringComparer.OrdinalIgnoreCase)
                                       .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
                                       .ToArray();
+                foreach (var device in devices)
+                    device.Dispose();
 
                 Logger.Log("GetAvailableOutputs → [" + string.Join(", ", raw) + "]");
                 return raw;
@@ -121,6 +123,7 @@ namespace SolmeLix
             catch (Exception ex)
             {
                 Logger.LogException($"MidiOutput Open failed → '{_portName}'", ex);
+                _device?.Dispose();
                 _device = null;
             }
         }
