@@ -158,50 +158,50 @@ namespace SolmeLix
                 switch (messageType)
                 {
                     case 0x80: // NoteOff
-                        midiEvent = new NoteOffEvent((SevenBitNumber)(byte)data1,
-                                                     (SevenBitNumber)(byte)data2)
+                        midiEvent = new NoteOffEvent((SevenBitNumber)data1,
+                                                     (SevenBitNumber)data2)
                         {
-                            Channel = (FourBitNumber)(byte)channel
+                            Channel = (FourBitNumber)channel
                         };
                         break;
 
                     case 0x90: // NoteOn
-                        midiEvent = new NoteOnEvent((SevenBitNumber)(byte)data1,
-                                                    (SevenBitNumber)(byte)data2)
+                        midiEvent = new NoteOnEvent((SevenBitNumber)data1,
+                                                    (SevenBitNumber)data2)
                         {
-                            Channel = (FourBitNumber)(byte)channel
+                            Channel = (FourBitNumber)channel
                         };
                         break;
 
                     case 0xA0: // NoteAftertouch
-                        midiEvent = new NoteAftertouchEvent((SevenBitNumber)(byte)data1,
-                                                            (SevenBitNumber)(byte)data2)
+                        midiEvent = new NoteAftertouchEvent((SevenBitNumber)data1,
+                                                            (SevenBitNumber)data2)
                         {
-                            Channel = (FourBitNumber)(byte)channel
+                            Channel = (FourBitNumber)channel
                         };
                         break;
 
                     case 0xB0: // Control Change
-                        midiEvent = new ControlChangeEvent((SevenBitNumber)(byte)data1,
-                                                            (SevenBitNumber)(byte)data2)
+                        midiEvent = new ControlChangeEvent((SevenBitNumber)data1,
+                                                            (SevenBitNumber)data2)
                         {
-                            Channel = (FourBitNumber)(byte)channel
+                            Channel = (FourBitNumber)channel
                         };
                         break;
 
                     case 0xC0: // Program Change
                         // Program Change and Channel Aftertouch carry a single data byte, so data2
                         // is ignored for these types.
-                        midiEvent = new ProgramChangeEvent((SevenBitNumber)(byte)data1)
+                        midiEvent = new ProgramChangeEvent((SevenBitNumber)data1)
                         {
-                            Channel = (FourBitNumber)(byte)channel
+                            Channel = (FourBitNumber)channel
                         };
                         break;
 
                     case 0xD0: // Channel Aftertouch
-                        midiEvent = new ChannelAftertouchEvent((SevenBitNumber)(byte)data1)
+                        midiEvent = new ChannelAftertouchEvent((SevenBitNumber)data1)
                         {
-                            Channel = (FourBitNumber)(byte)channel
+                            Channel = (FourBitNumber)channel
                         };
                         break;
 
@@ -214,7 +214,7 @@ namespace SolmeLix
                             int bend14 = (data1 & 0x7F) | ((data2 & 0x7F) << 7);
                             midiEvent = new PitchBendEvent((ushort)bend14)
                             {
-                                Channel = (FourBitNumber)(byte)channel
+                                Channel = (FourBitNumber)channel
                             };
                         }
                         break;
